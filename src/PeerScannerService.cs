@@ -246,6 +246,8 @@ namespace MobileScanner
 			if (_isConnecting || IsConnected)
 				return;
 
+			HostUrl = $"{ServerBaseUrl}?session={Uri.EscapeDataString(HostSessionId)}";
+
 			// Dispatch on WPF thread to ensure WebView2 is initialized correctly
 			_wpfDispatcher = System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher;
 			_wpfDispatcher.BeginInvoke(new Action(async () =>
@@ -344,6 +346,10 @@ namespace MobileScanner
 						"      try {\n" +
 						"        notifyDotNet('status', 'Registering host peer ID: ' + peerId);\n" +
 						"        peer = new Peer(peerId, {\n" +
+						"          host: " + JsonConvert.SerializeObject(SignalingServerHost) + ",\n" +
+						"          port: " + JsonConvert.SerializeObject(SignalingServerPort) + ",\n" +
+						"          path: " + JsonConvert.SerializeObject(SignalingServerPath) + ",\n" +
+						"          secure: " + JsonConvert.SerializeObject(SignalingSecure) + ",\n" +
 						"          debug: 2,\n" +
 						"          config: {\n" +
 						"            iceServers: [\n" +
