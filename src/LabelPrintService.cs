@@ -126,8 +126,8 @@ namespace MobileScanner
                             var itemDetail = method.Invoke(instance, new object[] { barcode.Trim() });
                             if (itemDetail != null)
                             {
-                                itemName = Convert.ToString(itemDetail.GetType().GetProperty("name")?.GetValue(itemDetail)) ?? itemName;
-                                itemBarcode = Convert.ToString(itemDetail.GetType().GetProperty("barcode")?.GetValue(itemDetail)) ?? itemBarcode;
+                                itemName = Convert.ToString(itemDetail.GetType().GetProperty("name")?.GetValue(itemDetail) ?? itemName);
+                                itemBarcode = Convert.ToString(itemDetail.GetType().GetProperty("barcode")?.GetValue(itemDetail) ?? itemBarcode);
                                 itemRate = Convert.ToDecimal(itemDetail.GetType().GetProperty("selling_rate")?.GetValue(itemDetail) ?? 0m);
                                 itemMrp = Convert.ToDecimal(itemDetail.GetType().GetProperty("mrp")?.GetValue(itemDetail) ?? 0m);
                             }

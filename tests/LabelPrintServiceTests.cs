@@ -71,6 +71,9 @@ namespace MobileScanner.Tests
 
             Assert.True(result.Printed);
             Assert.Equal(new[] { "[default printer] Product (999) | 999 | 0 | 0 | Corner Store | 555-0100" }, result.Pages);
+
+            ServiceFactory.Inventory.Items.Add(new Item { Id = 2, barcode = "8902" });
+            Assert.Equal(new[] { "[Zebra] Product (8902) | 8902 | 0 | 0 | Corner Store | 555-0100" }, Print("8902", 5, "Zebra", 1).Pages);
         }
 
         [Fact]
