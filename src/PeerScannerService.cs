@@ -224,8 +224,11 @@ namespace MobileScanner
 				// 3. Clean up to form safe peer ID string (alphanumeric lowercase)
 				var cleanSerial = new string(serial.Where(char.IsLetterOrDigit).ToArray()).ToLower();
 
-				// 4. Create PeerJS session ID (prefixed for standard clean peer IDs)
-				HostSessionId = $"inv-{cleanSerial}";
+				// 4. Create PeerJS session ID (prefixed for standard clean peer IDs), with a random part
+				// so that knowing the machine does not give the session
+				var secret = new byte[16];
+				using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(secret);
+				HostSessionId = $"inv-{cleanSerial}-{BitConverter.ToString(secret).Replace("-", "").ToLower()}";
 				HostUrl = $"{ServerBaseUrl}?session={Uri.EscapeDataString(HostSessionId)}";
 
 				_logger.Info("Initialized Mobile Scanner Session: {0} ({1})", HostSessionId, HostUrl);
@@ -376,6 +379,7 @@ namespace MobileScanner
 						"          });\n" +
 						"\n" +
 						"          conn.on('close', function() {\n" +
+						"            if (activeConn !== conn) return;\n" +
 						"            activeConn = null;\n" +
 						"            notifyDotNet('phone_disconnected', {});\n" +
 						"          });\n" +
@@ -441,6 +445,10 @@ namespace MobileScanner
 			catch (Exception ex)
 			{
 				_logger.Error(ex, "Error initializing headless WebView2 PeerJS host");
+				_headlessWebView?.Dispose();
+				_headlessWebView = null;
+				_headlessHwndSource?.Dispose();
+				_headlessHwndSource = null;
 				_isConnecting = false;
 				StatusMessageChanged?.Invoke(this, "Failed to start peer host.");
 			}
@@ -795,7 +803,7 @@ namespace MobileScanner
 		{
 			long templateId = payload.TemplateId ?? this.DefaultLabelTemplateId;
 			string printer = !string.IsNullOrWhiteSpace(payload.PrinterName) ? payload.PrinterName! : this.DefaultLabelPrinter;
-			int copies = Convert.ToInt32(payload.Qty ?? 1m);
+			int copies = Convert.ToInt32(payload.Qty ?? this.DefaultLabelCopies);
 			_logger.Info("Processing Label Print request for barcode '{0}' (TemplateId: {1}, Printer: '{2}', Qty: {3})", payload.Barcode, templateId, printer, copies);
 
 			bool success = LabelPrintService.PrintLabels(payload.Barcode, templateId, printer, copies);
@@ -1132,6 +1140,7 @@ namespace MobileScanner
 		{
 			try
 			{
+				_isConnecting = false;
 				if (IsPhoneConnected)
 				{
 					IsPhoneConnected = false;
