@@ -96,8 +96,8 @@ namespace MobileScanner.Views
                     SaveToConfig();
                 }
 
-                // Shown even when the service is null and nothing was saved, because the config
-                // write swallows its own errors.
+                // Shown also when the service is null and nothing was saved; a failed config write
+                // throws and shows the error below instead.
                 MessageBox.Show("Mobile Scanner & Label settings saved successfully!", "Settings Saved", MessageBoxButton.OK, MessageBoxImage.Information);
                 this.Close();
             }
@@ -108,11 +108,12 @@ namespace MobileScanner.Views
         }
 
         /// <summary>
-        /// Writes to two stores. A failure in the JSON file does not stop the appSettings write,
-        /// and neither failure reaches the user.
+        /// Writes to two stores. A failure in the JSON file does not stop the appSettings write;
+        /// the first failure is thrown once both were tried.
         /// </summary>
         private void SaveToConfig()
         {
+            Exception? saveError = null;
             try
             {
                 // 1. Save configMobileScanner.json in DLL folder
@@ -134,7 +135,7 @@ namespace MobileScanner.Views
                     string jsonStr = serializer.Serialize(data);
                     File.WriteAllText(jsonPath, jsonStr);
                 }
-                catch { }
+                catch (Exception ex) { saveError = ex; }
 
                 // 2. Save appSettings in the plugin assembly's config
                 var config = ConfigurationManager.OpenExeConfiguration(this.GetType().Assembly.Location);
@@ -146,7 +147,8 @@ namespace MobileScanner.Views
                 config.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
             }
-            catch { }
+            catch (Exception ex) { saveError ??= ex; }
+            if (saveError != null) throw saveError;
         }
 
         /// <summary>
