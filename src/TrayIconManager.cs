@@ -69,6 +69,8 @@ namespace MobileScanner
             {
                 // 1. Create context menu (WinForms)
                 _contextMenu = new ContextMenuStrip();
+                // Made here so that InvokeRequired is true on other threads from now on.
+                _ = _contextMenu.Handle;
 
                 // Placeholder text; UpdateStatusUI replaces it with the session id before the loop
                 // starts.
@@ -81,7 +83,7 @@ namespace MobileScanner
                 {
                     // Only the counter is reset; the connection state is read again from the
                     // service so the icon does not change state.
-                    _scanCount = 0;
+                    Interlocked.Exchange(ref _scanCount, 0);
                     UpdateStatusUI(_scannerService != null && _scannerService.IsPhoneConnected);
                 };
                 _contextMenu.Items.Add(_scanCountMenuItem);
@@ -184,7 +186,7 @@ namespace MobileScanner
         /// </summary>
         private void OnBarcodeScanned(object? sender, string barcode)
         {
-            _scanCount++;
+            Interlocked.Increment(ref _scanCount);
             UpdateStatusUI(_scannerService != null && _scannerService.IsPhoneConnected);
         }
 
@@ -260,7 +262,7 @@ namespace MobileScanner
                         // points at a released icon.
                         var oldIcon = _currentCustomIcon;
                         _currentCustomIcon = GenerateTrayIcon(isConnected, _scanCount);
-                        _notifyIcon.Icon = _currentCustomIcon;
+                        _notifyIcon.Icon = _currentCustomIcon ?? SystemIcons.Application;
                         if (oldIcon != null)
                         {
                             try { oldIcon.Dispose(); } catch { }
@@ -287,7 +289,8 @@ namespace MobileScanner
         }
 
         /// <summary>
-        /// Draws a 16x16 state icon. Returns a clone the caller owns and must dispose.
+        /// Draws a 16x16 state icon. Returns a clone the caller owns and must dispose, or null when
+        /// drawing fails.
         /// </summary>
         private Icon? GenerateTrayIcon(bool isConnected, int scanCount)
         {
@@ -396,8 +399,7 @@ namespace MobileScanner
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error generating dynamic tray icon");
-                // The caller's dispose of the returned icon also reaches this shared system icon.
-                return SystemIcons.Application;
+                return null;
             }
         }
 
@@ -542,8 +544,8 @@ namespace MobileScanner
         }
 
         /// <summary>
-        /// Unsubscribes first so no event reaches a half-disposed object. ExitThread ends the
-        /// message loop of the calling thread only.
+        /// Unsubscribes first so no event reaches a half-disposed object. The rest runs on the tray
+        /// thread, where the tray objects live and ExitThread ends its message loop.
         /// </summary>
         public void Dispose()
         {
@@ -555,6 +557,12 @@ namespace MobileScanner
 
             try
             {
+                if (_contextMenu != null && _contextMenu.InvokeRequired)
+                {
+                    _contextMenu.Invoke(new Action(Dispose));
+                    return;
+                }
+
                 if (_currentCustomIcon != null)
                 {
                     try { _currentCustomIcon.Dispose(); } catch { }
