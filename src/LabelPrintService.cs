@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
+using System.Linq;
 using NLog;
 
 namespace MobileScanner
@@ -11,7 +12,7 @@ namespace MobileScanner
     /// </summary>
     public static class LabelPrintService
     {
-        private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         public static List<TemplateItem> GetAvailableTemplates()
         {
@@ -21,7 +22,7 @@ namespace MobileScanner
                 // Tries the assembly-qualified name first, then scans every loaded assembly for
                 // the type.
                 Type? utilityType = Type.GetType("InventoryPlus.Library.Utility, InventoryPlus")
-                    ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType("InventoryPlus.Library.Utility")), t => t != null);
+                    ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("InventoryPlus.Library.Utility")).FirstOrDefault(t => t != null);
 
                 if (utilityType != null)
                 {
@@ -111,7 +112,7 @@ namespace MobileScanner
                 try
                 {
                     Type? dalType = Type.GetType("InventoryPlus.Service.DALManager, InventoryPlus")
-                        ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType("InventoryPlus.Service.DALManager")), t => t != null);
+                        ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("InventoryPlus.Service.DALManager")).FirstOrDefault(t => t != null);
 
                     if (dalType != null)
                     {
@@ -135,7 +136,7 @@ namespace MobileScanner
                     }
 
                     Type? gpType = Type.GetType("InventoryPlus.Library.GlobalProperty, InventoryPlus")
-                        ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType("InventoryPlus.Library.GlobalProperty")), t => t != null);
+                        ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("InventoryPlus.Library.GlobalProperty")).FirstOrDefault(t => t != null);
 
                     if (gpType != null)
                     {
@@ -187,7 +188,7 @@ namespace MobileScanner
 
                 System.IO.Stream? reportStream = null;
                 Type? utilityType = Type.GetType("InventoryPlus.Library.Utility, InventoryPlus")
-                    ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType("InventoryPlus.Library.Utility")), t => t != null);
+                    ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("InventoryPlus.Library.Utility")).FirstOrDefault(t => t != null);
 
                 if (utilityType != null)
                 {
