@@ -24,7 +24,7 @@ namespace MobileScanner
 	/// </summary>
 	public class PeerScannerService : IDisposable
 	{
-		private static readonly NLog.Logger _logger = LogManager.GetCurrentClassLogger();
+		private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
 		/// <summary>
 		/// Cached peerjs.min.js source read from the embedded resources.

@@ -16,10 +16,10 @@ namespace MobileScanner
     /// </summary>
     public class TrayIconManager : IDisposable
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         private static extern bool DestroyIcon(nint handle);
 
-        private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly PeerScannerService _scannerService;
         private NotifyIcon? _notifyIcon;
