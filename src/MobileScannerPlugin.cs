@@ -238,9 +238,8 @@ namespace MobileScanner
         /// </summary>
         public void Func(object parmIn)
         {
-            // The cast to dynamic does not change the null test. Any non-null argument, whatever
-            // its type, opens the pairing window.
-            if ((dynamic)parmIn != null)
+            // Any non-null argument, whatever its type, opens the pairing window.
+            if (parmIn != null)
             {
                 _trayManager?.ShowQRPairingWindow();
             }

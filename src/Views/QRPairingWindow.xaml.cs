@@ -74,7 +74,7 @@ namespace MobileScanner.Views
             if (_autoCloseTimer != null)
             {
                 _autoCloseTimer.Stop();
-                _autoCloseTimer = null!;
+                _autoCloseTimer = null;
             }
         }
 
