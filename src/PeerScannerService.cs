@@ -635,13 +635,13 @@ namespace MobileScanner
 				}
 
 				// Fallback to async GetAllItemsAsync().Result if synchronous call yielded null or empty
-				var getAllItemsTask = inventoryService.GetType().GetMethods().FirstOrDefault(m => m.Name == "GetAllItemsAsync" && !m.IsGenericMethod);
-				if (getAllItemsTask != null)
+				var getAllItemsAsyncMethod = inventoryService.GetType().GetMethods().FirstOrDefault(m => m.Name == "GetAllItemsAsync" && !m.IsGenericMethod);
+				if (getAllItemsAsyncMethod != null)
 				{
-					var p = getAllItemsTask.GetParameters();
+					var p = getAllItemsAsyncMethod.GetParameters();
 					var paramsArr = p.Length == 1 ? new object[] { false } :
 									p.Length == 0 ? null : new object[p.Length];
-					dynamic? taskObj = getAllItemsTask.Invoke(inventoryService, paramsArr);
+					dynamic? taskObj = getAllItemsAsyncMethod.Invoke(inventoryService, paramsArr);
 					if (taskObj != null)
 						return taskObj.Result as IEnumerable;
 				}
@@ -873,7 +873,7 @@ namespace MobileScanner
 							.FirstOrDefault(t => t != null);
 						var globalPropInst = globalPropType?.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
 
-						Type? SRLType = AppDomain.CurrentDomain.GetAssemblies()
+						Type? ledgerEntryType = AppDomain.CurrentDomain.GetAssemblies()
 							.Select(a => a.GetType("Business.Data.Stock_Register_Ledger"))
 							.FirstOrDefault(t => t != null);
 
@@ -881,7 +881,7 @@ namespace MobileScanner
 						var stockLedger = stockLedgerProp?.GetValue(svm) as IList;
 						if (stockLedger == null)
 						{
-							Type lType = typeof(System.Collections.ObjectModel.ObservableCollection<>).MakeGenericType(SRLType!);
+							Type lType = typeof(System.Collections.ObjectModel.ObservableCollection<>).MakeGenericType(ledgerEntryType!);
 							stockLedger = Activator.CreateInstance(lType) as IList;
 							stockLedgerProp?.SetValue(svm, stockLedger);
 						}
@@ -901,7 +901,7 @@ namespace MobileScanner
 						}
 
 						var getGroupMethod = inventoryService != null ? inventoryService.GetType().GetMethods().FirstOrDefault(m => m.Name == "GetItemsGroupById") : null;
-						var unitMethodUi = inventoryService != null ? inventoryService.GetType().GetMethods().FirstOrDefault(m => m.Name == "GetUnitTypeById") : null;
+						var unitMethod = inventoryService != null ? inventoryService.GetType().GetMethods().FirstOrDefault(m => m.Name == "GetUnitTypeById") : null;
 
 						foreach (var auditItem in payload.AuditItems)
 						{
@@ -973,43 +973,43 @@ namespace MobileScanner
 										itemType.GetProperty("qty")?.SetValue(matchingItem, 1m);
 									}
 
-									string maskUi = "n2";
+									string unitMask = "n2";
 									long uomId = Convert.ToInt64(itemType.GetProperty("unit")?.GetValue(matchingItem) ?? 0);
-									if (unitMethodUi != null && uomId > 0)
+									if (unitMethod != null && uomId > 0)
 									{
-										var u = unitMethodUi.Invoke(inventoryService, new object[] { uomId });
+										var u = unitMethod.Invoke(inventoryService, new object[] { uomId });
 										int dp = Convert.ToInt32(u?.GetType().GetProperty("decimal_part")?.GetValue(u) ?? 0);
-										maskUi = "n" + dp;
+										unitMask = "n" + dp;
 									}
 
-									var newEntry = Activator.CreateInstance(SRLType!);
-									var entryType2 = newEntry!.GetType();
-									entryType2.GetProperty("Loc_Id")?.SetValue(newEntry, selectedLoc);
-									entryType2.GetProperty("ledger_type")?.SetValue(newEntry, jrnlType);
-									entryType2.GetProperty("Item_Id")?.SetValue(newEntry, itemId);
+									var newEntry = Activator.CreateInstance(ledgerEntryType!);
+									var newEntryType = newEntry!.GetType();
+									newEntryType.GetProperty("Loc_Id")?.SetValue(newEntry, selectedLoc);
+									newEntryType.GetProperty("ledger_type")?.SetValue(newEntry, jrnlType);
+									newEntryType.GetProperty("Item_Id")?.SetValue(newEntry, itemId);
 
 									// Name & packing extraction
 									string itemName = Convert.ToString(itemType.GetProperty("name")?.GetValue(matchingItem) ?? "");
-									string packingUi = Convert.ToString(itemType.GetProperty("packing")?.GetValue(matchingItem) ?? "");
-									entryType2.GetProperty("item_name")?.SetValue(newEntry, (itemName + " " + packingUi).Trim());
-									entryType2.GetProperty("qty")?.SetValue(newEntry, 1m);
+									string packing = Convert.ToString(itemType.GetProperty("packing")?.GetValue(matchingItem) ?? "");
+									newEntryType.GetProperty("item_name")?.SetValue(newEntry, (itemName + " " + packing).Trim());
+									newEntryType.GetProperty("qty")?.SetValue(newEntry, 1m);
 
-									decimal sRateUi = Convert.ToDecimal(itemType.GetProperty("selling_rate")?.GetValue(matchingItem) ?? 0);
-									decimal mrpValUi = Convert.ToDecimal(itemType.GetProperty("mrp")?.GetValue(matchingItem) ?? 0);
-									var lcUi = itemType.GetProperty("lc")?.GetValue(matchingItem);
-									entryType2.GetProperty("mrp")?.SetValue(newEntry, enableMrp ? mrpValUi : sRateUi);
-									entryType2.GetProperty("rate")?.SetValue(newEntry, sRateUi);
-									entryType2.GetProperty("lc")?.SetValue(newEntry, lcUi);
-									entryType2.GetProperty("stock_qty")?.SetValue(newEntry, bookStock);
-									entryType2.GetProperty("IsNewEntry")?.SetValue(newEntry, true);
-									entryType2.GetProperty("item")?.SetValue(newEntry, matchingItem);
-									entryType2.GetProperty("uom")?.SetValue(newEntry, uomId);
-									entryType2.GetProperty("stock_type")?.SetValue(newEntry, stockType);
+									decimal sellingRate = Convert.ToDecimal(itemType.GetProperty("selling_rate")?.GetValue(matchingItem) ?? 0);
+									decimal mrp = Convert.ToDecimal(itemType.GetProperty("mrp")?.GetValue(matchingItem) ?? 0);
+									var lc = itemType.GetProperty("lc")?.GetValue(matchingItem);
+									newEntryType.GetProperty("mrp")?.SetValue(newEntry, enableMrp ? mrp : sellingRate);
+									newEntryType.GetProperty("rate")?.SetValue(newEntry, sellingRate);
+									newEntryType.GetProperty("lc")?.SetValue(newEntry, lc);
+									newEntryType.GetProperty("stock_qty")?.SetValue(newEntry, bookStock);
+									newEntryType.GetProperty("IsNewEntry")?.SetValue(newEntry, true);
+									newEntryType.GetProperty("item")?.SetValue(newEntry, matchingItem);
+									newEntryType.GetProperty("uom")?.SetValue(newEntry, uomId);
+									newEntryType.GetProperty("stock_type")?.SetValue(newEntry, stockType);
 
 									// Populate initial quantities & amounts
-									entryType2.GetProperty("qty_verified")?.SetValue(newEntry, qtyToAdd);
-									entryType2.GetProperty("amount")?.SetValue(newEntry, sRateUi * qtyToAdd);
-									entryType2.GetProperty("unit_mask")?.SetValue(newEntry, maskUi);
+									newEntryType.GetProperty("qty_verified")?.SetValue(newEntry, qtyToAdd);
+									newEntryType.GetProperty("amount")?.SetValue(newEntry, sellingRate * qtyToAdd);
+									newEntryType.GetProperty("unit_mask")?.SetValue(newEntry, unitMask);
 
 									stockLedger.Add(newEntry);
 								}
