@@ -311,9 +311,9 @@ namespace MobileScanner
                         if (scanCount > 0 && isConnected)
                         {
                             // Draw scanner device icon
-                            using (SolidBrush brushMouse = new SolidBrush(statusColor))
+                            using (SolidBrush brushDevice = new SolidBrush(statusColor))
                             {
-                                g.FillRectangle(brushMouse, 1, 1, 8, 14);
+                                g.FillRectangle(brushDevice, 1, 1, 8, 14);
                             }
                             using (SolidBrush brushDark = new SolidBrush(Color.FromArgb(20, 24, 30)))
                             {
@@ -329,10 +329,10 @@ namespace MobileScanner
                             int x = 16 - badgeSize;
                             int y = 0;
 
-                            using (SolidBrush brushRed = new SolidBrush(Color.FromArgb(230, 126, 34)))
+                            using (SolidBrush brushBadge = new SolidBrush(Color.FromArgb(230, 126, 34)))
                             using (Pen whiteOutline = new Pen(Color.White, 1f))
                             {
-                                g.FillEllipse(brushRed, x, y, badgeSize, badgeSize);
+                                g.FillEllipse(brushBadge, x, y, badgeSize, badgeSize);
                                 g.DrawEllipse(whiteOutline, x, y, badgeSize, badgeSize);
                             }
 
