@@ -200,16 +200,16 @@ namespace MobileScanner
             {
                 try
                 {
-                    dynamic _param = new ExpandoObject();
-                    _param.Barcode = barcode; // Truyền barcode dưới tham số "Barcode"
+                    dynamic eventParam = new ExpandoObject();
+                    eventParam.Barcode = barcode; // Truyền barcode dưới tham số "Barcode"
                     // The same barcode is sent under both keys, so a host reading either "Barcode"
                     // or "Received" gets it.
-                    _param.Received = barcode; // Truyền thêm đề phòng các host đọc theo key "Received"
+                    eventParam.Received = barcode; // Truyền thêm đề phòng các host đọc theo key "Received"
 
                     var arg = new PluginEventArgs
                     {
                         pluginType = PluginType.BarcodeManual,
-                        param = _param
+                        param = eventParam
                     };
 
                     // Exceptions from host handlers are logged here and never propagate back into
