@@ -122,16 +122,6 @@ namespace MobileScanner
 		/// </summary>
 		public PeerScannerService()
 		{
-			ServerBaseUrl = "https://scanner.example/remote-scanner";
-			SignalingServerHost = "0.peerjs.com";
-			SignalingServerPort = 443;
-			SignalingServerPath = "/";
-			SignalingSecure = true;
-			AutoPressEnter = true;
-			DefaultLabelTemplateId = 0;
-			DefaultLabelPrinter = "";
-			DefaultLabelCopies = 1;
-
 			InitializeSessionId();
 		}
 
